@@ -27,7 +27,8 @@ namespace SondeBT
             Sonde = 1,
             Balance = 2,
             BlueBack = 4,
-            BioPod = 8
+            BioPod = 8,
+            All = Sonde | Balance | BlueBack | BioPod
         }
         public static bool IsWindows11()
         {
