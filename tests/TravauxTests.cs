@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
@@ -137,7 +138,7 @@ namespace SondeBT.Tests
             string appareils = Pont.Appareils("BIOFEED");
             foreach (string trames in new[] { "0102030405060708 1112131415161718 2122232425262728", "A1A2A3A4 B1B2B3B4" })
             {
-                appareils = appareils.Replace(trames, string.Join(" ", new string[30]).Replace(" ", trames + " ") + trames);
+                appareils = appareils.Replace(trames, string.Join(" ", Enumerable.Repeat(trames, 30)));
             }
             using (Pont pont = new Pont(appareils))
             {
