@@ -261,9 +261,10 @@ namespace SondeBT
 
         private static async Task TryDevice(ulong bt_adr)
         {
+            BluetoothLEDevice device = null;
             try
             {
-                BluetoothLEDevice device = await BluetoothLEDevice.FromBluetoothAddressAsync(bt_adr);
+                device = await BluetoothLEDevice.FromBluetoothAddressAsync(bt_adr);
                 if (device != null)
                 {
                     Utils.WriteLine(String.Format("Device trouve : {0} ({1} en attente)", device.Name, list_dev_addr.Count()));
@@ -326,6 +327,16 @@ namespace SondeBT
             catch (Exception e)
             {
                 Utils.WriteLine("Erreur dans TryDevice : " + e);
+            }
+            finally
+            {
+                // A device that was not kept (no family matched, or its connection failed) is
+                // released, without the Blueback disconnect handler.
+                if ((device != null) && !gcProtect.Contains(device))
+                {
+                    device.ConnectionStatusChanged -= ModifConnexionBlueback;
+                    device.Dispose();
+                }
             }
         }
 
@@ -415,7 +426,7 @@ namespace SondeBT
 
         /// <summary>
         /// The connection-status handler is added before discovery, so a disconnect at any point
-        /// afterwards ends the process.
+        /// afterwards ends the process; TryDevice removes it again if the connection fails.
         /// </summary>
         private static async Task<bool> ConnectBlueback(ulong bt_adr, BluetoothLEDevice device)
         {

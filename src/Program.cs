@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using Windows.Devices.Enumeration;
 using System.Windows;
 using Windows.Devices.Bluetooth;
@@ -31,14 +32,15 @@ namespace SondeBT
             ComBT.Start();
             while (true)
             {
-                // ReadLine returns null when standard input closes; the switch then reaches the
-                // default branch and StartsWith throws on null.
+                // ReadLine returns null when standard input closes; the bridge then shuts down as
+                // with "kill".
                 string commande = Console.ReadLine();
                 switch (commande)
                 {
+                    case null:
                     case "kill":
                         Utils.WriteLine("cmd recue : kill");
-                        kill();
+                        kill().Wait();
                         break;
                     case "BB_debutCalib":
                         Utils.WriteLine("cmd recue : start BB calibration");
@@ -111,7 +113,7 @@ namespace SondeBT
         /// The sleep command is awaited before Exit so the back sensor receives it; exiting first
         /// would drop the pending write.
         /// </summary>
-        static async void kill()
+        static async Task kill()
         {
             // When no back sensor characteristic was found, the process exits straight away.
             if(ComBT.blueback_force_sleep != null)

@@ -19,7 +19,7 @@ namespace Windows.Devices.Bluetooth
     public enum BluetoothCacheMode { Cached, Uncached }
     public enum BluetoothConnectionStatus { Disconnected, Connected }
 
-    public class BluetoothLEDevice
+    public class BluetoothLEDevice : IDisposable
     {
         internal readonly ulong adresse;
         internal int coupure = -1;
@@ -64,6 +64,11 @@ namespace Windows.Devices.Bluetooth
             await Task.Delay(coupure);
             ConnectionStatus = BluetoothConnectionStatus.Disconnected;
             ConnectionStatusChanged?.Invoke(this, null);
+        }
+
+        // Un appareil du fichier ne tient aucune ressource système : rien à libérer.
+        public void Dispose()
+        {
         }
     }
 

@@ -94,6 +94,8 @@ namespace SondeBT.Tests
 
         public void Envoyer(string commande) => process.StandardInput.WriteLine(commande);
 
+        public void Fermer() => process.StandardInput.Close();
+
         /// <summary>
         /// Le code de sortie une fois le processus fini de lui-même, sinon null.
         /// </summary>

@@ -185,13 +185,16 @@ namespace SondeBT.Tests
             }
         }
 
-        [Fact]
-        public void Kill()
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void Kill(bool entreeFermee)
         {
             using (Pont pont = new Pont(Pont.Appareils("PHYSIO")))
             {
                 pont.Attendre("<C;4;");
-                pont.Envoyer("kill");
+                // l'hôte qui ferme l'entrée standard arrête le pont comme "kill"
+                if (entreeFermee) pont.Fermer(); else pont.Envoyer("kill");
                 pont.Attendre("ble write 00428317-9ae7-49d7-adf5-8e295880ace8 01");
                 Assert.Equal(0, pont.Sortie());
             }
