@@ -553,7 +553,7 @@ namespace SondeBT
         static private async void SendBatBiopod(UInt32 batt_level)
         {
             var notif_health = await ReadUintCharac(biopodBatHealth);
-            Utils.SendBiostim(String.Format($"P0;{batt_level};{notif_health};"));
+            Utils.SendBiostim($"P0;{batt_level};{notif_health};");
         }
 
         static private void NotifBatPerifit(GattCharacteristic sender, GattValueChangedEventArgs args)
@@ -897,13 +897,13 @@ namespace SondeBT
         }
         static private void BluebackNewCalibration(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
-            int value = (int)args.CharacteristicValue.GetByte(0);
+            int value = args.CharacteristicValue.GetByte(0);
             Utils.SendBiostim(String.Format("K;NC;{0};", value));
         }
 
         static private void BluebackErreurCalibration(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
-            int value = (int)args.CharacteristicValue.GetByte(0);
+            int value = args.CharacteristicValue.GetByte(0);
             Utils.SendBiostim(String.Format("K;EC;{0};", value));
         }
 
@@ -913,19 +913,19 @@ namespace SondeBT
 
             // Rise time is a 24-bit little-endian value and amplitude is 16-bit. They are sent in
             // a different order from how they sit in the buffer: amplitude, quality, time.
-            int tempsDeMonte = (int)(data.GetByte(0) + data.GetByte(1) * 256 + data.GetByte(2) * 256 * 256);
-            int AmpMax = (int)(data.GetByte(3) + data.GetByte(4) * 256);
-            int Q = (int)(data.GetByte(5));
+            int tempsDeMonte = data.GetByte(0) + data.GetByte(1) * 256 + data.GetByte(2) * 256 * 256;
+            int AmpMax = data.GetByte(3) + data.GetByte(4) * 256;
+            int Q = data.GetByte(5);
             Utils.SendBiostim(String.Format("K;MC;{0};{1};{2};", AmpMax, Q, tempsDeMonte));
         }
         static private void BluebackSecteur(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
-            int chargeEnCours = (int)args.CharacteristicValue.GetByte(0);
+            int chargeEnCours = args.CharacteristicValue.GetByte(0);
             Utils.WriteLine("blueback en charge : " + chargeEnCours.ToString());
             // Only the start of charging is reported; a value of zero is only logged.
             if (chargeEnCours > 0)
             {
-                Utils.SendBiostim(String.Format("V;"));
+                Utils.SendBiostim("V;");
             }
         }
         #endregion

@@ -61,7 +61,7 @@ namespace SondeBT
         }
         public static void WriteLine(string args)
         {
-            DateTime date = DateTime.Now.ToLocalTime();
+            DateTime date = DateTime.Now;
             // Angle brackets are stripped because each log line is framed by "<" and ">", and the
             // reader would otherwise see an early end of frame.
             args = args.Replace("<", "").Replace(">", "");
