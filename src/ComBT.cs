@@ -655,9 +655,8 @@ namespace SondeBT
             GattCharacteristic leadoff_charac = characs.Characteristics.Single(c => c.Uuid == charac_biopod_leadoff);
             await AbonnementCharac(0, null, leadoff_charac, Utils.DeviceType.NA, NotifRecueBiopodLeadOff);
             var service_info_charac = await services.Services.Single(s => s.Uuid == service_info).GetCharacteristicsAsync(BluetoothCacheMode.Uncached);
-            var res = service_info_charac;
 
-            serialBiopod = await ReadUintCharac(res, charac_info_serial);
+            serialBiopod = await ReadUintCharac(service_info_charac, charac_info_serial);
             // A zero serial is treated as a failed initialisation, and the whole process exits.
             if (serialBiopod == 0)
             {
@@ -665,10 +664,10 @@ namespace SondeBT
                 Thread.Sleep(500);
                 Environment.Exit(0);
             }
-            modelBiopod = await ReadUintCharac(res, charac_info_modele);
-            fwBiopod = await ReadUintCharac(res, charac_info_firmware);
-            hwBiopod = await ReadUintCharac(res, charac_info_hardware);
-            idBiopod = await ReadUintCharac(res, charac_info_systid);
+            modelBiopod = await ReadUintCharac(service_info_charac, charac_info_modele);
+            fwBiopod = await ReadUintCharac(service_info_charac, charac_info_firmware);
+            hwBiopod = await ReadUintCharac(service_info_charac, charac_info_hardware);
+            idBiopod = await ReadUintCharac(service_info_charac, charac_info_systid);
         }
 
         private static async Task<uint> ReadUintCharac(GattCharacteristicsResult characs, Guid guid)

@@ -99,8 +99,7 @@ namespace SondeBT
             writer.WriteByte(valeur);
             // The returned status is not checked by the callers in Program, so a failed write goes
             // unreported there.
-            GattCommunicationStatus status = await charac.WriteValueAsync(writer.DetachBuffer());
-            return status;
+            return await charac.WriteValueAsync(writer.DetachBuffer());
         }
         public static async Task WriteBiopodCommandInt(byte command, int valeur)
         {
@@ -142,21 +141,18 @@ namespace SondeBT
                 // decodes with BitConverter on a little-endian host.
                 bytes[i] = buffer.GetByte(LSBFirst ? i : 3 - i);
             }
-            int result = BitConverter.ToInt32(bytes, 0);
-            return result;
+            return BitConverter.ToInt32(bytes, 0);
         }
         public static async Task<int> ReadByteCharac(GattCharacteristic charac)
         {
             IBuffer buffer = (await charac.ReadValueAsync()).Value;
-            int result = buffer.GetByte(0);
-            return result;
+            return buffer.GetByte(0);
         }
         public static async Task<string> ReadStringCharac(GattCharacteristic charac)
         {
             IBuffer buffer = (await charac.ReadValueAsync()).Value;
             DataReader dataReader = DataReader.FromBuffer(buffer);
-            string result = dataReader.ReadString(buffer.Length);
-            return result;
+            return dataReader.ReadString(buffer.Length);
         }
         /// <summary>
         /// async void means an exception here cannot be caught by the caller.
