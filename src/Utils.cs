@@ -159,8 +159,8 @@ namespace SondeBT
         /// </summary>
         public static async void ReadBluebackCalibration()
         {
-            IBuffer reader = (await ComBT.blueback_patient_calibre.ReadValueAsync()).Value;
-            byte nbcalib = reader.GetByte(0);
+            IBuffer buffer = (await ComBT.blueback_patient_calibre.ReadValueAsync()).Value;
+            byte nbcalib = buffer.GetByte(0);
             string calibs = "calibrations (" + nbcalib + ") : ";
             // Six calibration characteristics are always read, whatever count the device reports.
             for (int i = 0; i < 6; i++)
