@@ -159,10 +159,9 @@ namespace SondeBT
                     }
                 };
                 bluetooth_le_advertisement_watcher.Start();
-                // Scanning runs while some family is still wanted, and stops after 600000000 ticks
-                // (60 seconds) unless nothing at all has connected yet, in which case it keeps
-                // going with no time limit.
-                while ((aConnecter != 0) && ((DateTime.Now.Ticks < start_ticks + 600000000) || (aConnecter == tousLesObjets)))
+                // Scanning runs while some family is still wanted, and stops after a minute unless
+                // nothing at all has connected yet, in which case it keeps going with no time limit.
+                while ((aConnecter != 0) && ((DateTime.Now.Ticks < start_ticks + TimeSpan.TicksPerMinute) || (aConnecter == tousLesObjets)))
                 {
                     ulong bt_adr = 0; // device connectable qu'on va essayer de gerer (ou pas ;-p)
                     lock (list_dev_addr)
@@ -402,7 +401,7 @@ namespace SondeBT
                 Utils.WriteLine(String.Format("Abonnement aux notif OK ({0})", charac.Uuid));
                 if (type == Utils.DeviceType.BioPod)
                 {
-                    Utils.SendBiostim(String.Format("C;5;{0};{1};{2};{3};{4};{5};", bt_adr, serialBiopod, modelBiopod, fwBiopod, hwBiopod, idBiopod));
+                    Utils.SendBiostim(String.Format("C;{0:D};{1};{2};{3};{4};{5};{6};", type, bt_adr, serialBiopod, modelBiopod, fwBiopod, hwBiopod, idBiopod));
                 }
                 else
                 {
@@ -587,11 +586,10 @@ namespace SondeBT
             }
             else
             {
-                // 3500000 ticks is 350 ms; a longer gap between two readings gets logged, and
-                // dividing by 10000 turns ticks into ms.
+                // 3500000 ticks is 350 ms; a longer gap between two readings gets logged in ms.
                 if (now - last_reception_sonde > (3500000))
                 {
-                    Utils.WriteLine(String.Format("Delai long {0}ms. temp : {1:0.0} bat : {2} level : {3:0} levelCal : {4}", (now - last_reception_sonde) / 10000, temp, emy_status, level / 1000, levelCal));
+                    Utils.WriteLine(String.Format("Delai long {0}ms. temp : {1:0.0} bat : {2} level : {3:0} levelCal : {4}", (now - last_reception_sonde) / TimeSpan.TicksPerMillisecond, temp, emy_status, level / 1000, levelCal));
                 }
             }
             last_reception_sonde = now;
@@ -619,7 +617,7 @@ namespace SondeBT
             {
                 if (now - last_reception_sonde > (3500000))
                 {
-                    Utils.WriteLine(String.Format("Delai long {0}ms. level_1 : {1} level_2 : {2}", ((now - last_reception_sonde) / 10000), level1, level2));
+                    Utils.WriteLine(String.Format("Delai long {0}ms. level_1 : {1} level_2 : {2}", ((now - last_reception_sonde) / TimeSpan.TicksPerMillisecond), level1, level2));
                 }
             }
             last_reception_sonde = now;
